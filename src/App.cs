@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Artisync;
+
+public partial class App : Application
+{
+}
