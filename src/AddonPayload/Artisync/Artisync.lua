@@ -10,7 +10,9 @@ frame:SetScript("OnEvent", function()
     ArtisyncDB.characters = ArtisyncDB.characters or {}
 
     local name, realm = UnitName("player"), GetRealmName()
-    local character = ArtisyncDB.characters[realm .. "-" .. name] or {}
+    local key = realm .. "-" .. name
+    local character = ArtisyncDB.characters[key] or {}
+    ArtisyncDB.characters[key] = character
     character.region = GetCurrentRegionName()
     character.realm = realm
     character.name = name
@@ -18,5 +20,4 @@ frame:SetScript("OnEvent", function()
     character.class = select(2, UnitClass("player"))
     character.level = UnitLevel("player")
     character.capturedAt = time()
-    ArtisyncDB.characters[realm .. "-" .. name] = character
 end)
