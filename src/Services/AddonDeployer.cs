@@ -131,26 +131,29 @@ public static class AddonDeployer
         return null;
     }
 
-    // Compare deux versions numeriques via Version.TryParse ; si l'une des
-    // deux n'est pas parsable (ex. suffixe "-alpha.2"), comparaison
-    // lexicographique insensible a la casse.
+    // Compare deux versions numeriques via Version.TryParse, suffixe
+    // (ex. "-alpha.2") ignore ; si l'une des deux n'est pas parsable ou si
+    // les nombres sont egaux, comparaison lexicographique insensible a la casse.
     private static int CompareVersions(string a, string b)
     {
-        // Both sides must parse, or the ordinal fallback applies. There "1.10" sorts before
-        // "1.9-beta" because '1' < '9'.
-        if (Version.TryParse(Normalize(a), out var va) && Version.TryParse(Normalize(b), out var vb))
+        // Both numeric parts must parse and differ, or the ordinal fallback applies. So
+        // "1.10-beta" is newer than "1.9-beta", and "1.0" sorts before "1.0-beta".
+        if (Version.TryParse(Normalize(a), out var va) && Version.TryParse(Normalize(b), out var vb) && va != vb)
             return va.CompareTo(vb);
         return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
-    /// Version.TryParse rejects a bare major, so "3" becomes "3.0". "3-beta" becomes "3-beta.0",
-    /// which still fails and uses the string fallback.
+    /// Drops a "-" or "+" suffix, and adds ".0" to a bare major, which Version.TryParse rejects:
+    /// "3" and "3-beta" both become "3.0".
     /// </summary>
-    private static string Normalize(string v) =>
+    private static string Normalize(string v)
+    {
+        v = v.Split('-', '+')[0];
         // Ajoute ".0" a une version sans point pour que Version.TryParse
         // l'accepte.
-        v.Contains('.') ? v : v + ".0";
+        return v.Contains('.') ? v : v + ".0";
+    }
 
     private static bool IsWowRunning()
     {

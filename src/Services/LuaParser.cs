@@ -375,7 +375,7 @@ ArtisyncDB = rawget(env, 'ArtisyncDB')
             // Values outside years 1 to 9999 throw, and the catch turns them into null.
             long epoch = Convert.ToInt64(v);
             var dt = DateTimeOffset.FromUnixTimeSeconds(epoch).UtcDateTime;
-            return dt.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return dt.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
         }
         catch
         {

@@ -18,7 +18,7 @@ public static class WoWFolderDetector
             if (Directory.Exists(retail)) return retail;
             // A candidate may be the _retail_ folder itself rather than its parent, and both forms
             // are accepted.
-            if (Path.GetFileName(candidate).Equals("_retail_", StringComparison.OrdinalIgnoreCase)
+            if (Path.GetFileName(Path.TrimEndingDirectorySeparator(candidate)).Equals("_retail_", StringComparison.OrdinalIgnoreCase)
                 && Directory.Exists(candidate)) return candidate;
         }
         return null;

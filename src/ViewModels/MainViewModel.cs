@@ -200,7 +200,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         var payload = new ImportPayload
         {
-            CapturedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            CapturedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             Characters = characters,
         };
         // Without a known version, the payload keeps its default.

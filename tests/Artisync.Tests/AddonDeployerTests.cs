@@ -35,6 +35,14 @@ public class AddonDeployerTests
 
         Assert.Equal("Addon deploye v0.9.0 -> v1.0.0.", result.Message);
         Assert.Contains("## Version: 1.0.0", File.ReadAllText(InstalledToc(retail)));
+
+        // Pre-release versions on both sides are still ranked by their numbers.
+        File.WriteAllText(InstalledToc(retail), "## Version: 1.9.0-beta\n");
+        var bundledToc = Path.Combine(AppContext.BaseDirectory, "AddonPayload", "Artisync", "Artisync.toc");
+        var bundled = File.ReadAllText(bundledToc);
+        File.WriteAllText(bundledToc, bundled.Replace("## Version: 1.0.0", "## Version: 1.10.0-beta"));
+        try { Assert.Equal("Addon deploye v1.9.0-beta -> v1.10.0-beta.", AddonDeployer.Deploy(retail).Message); }
+        finally { File.WriteAllText(bundledToc, bundled); }
         Assert.Equal("Dossier WoW inconnu, addon non deploye.", AddonDeployer.Deploy("").Message);
     }
 

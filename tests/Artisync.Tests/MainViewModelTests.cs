@@ -28,12 +28,23 @@ public class MainViewModelTests
     }
 
     [Fact]
-    public void ChosenFolder_IsSavedAndEachCharacterListedOnceWithItsNewestCapture()
+    public void FolderFoundOrChosen_IsSavedAndEachCharacterListedOnceWithItsNewestCapture()
     {
         var wow = NewWowFolder(
             ("ACC1", SavedVariables(Character("Arthas", "Hyjal", 1000, 2), Character("Jaina", "Hyjal", 1000, 1))),
             ("ACC2", SavedVariables(Character("ARTHAS", "hyjal", 2000, 5))));
-        var vm = StartProgram(null);
+        // The install path as the registry (here its stand-in, internal to the app) holds it: the
+        // _retail_ folder itself, ending with a separator.
+        var found = Path.Combine(NewFolder(), "_retail_");
+        Directory.CreateDirectory(found);
+        var hklm = typeof(WoWFolderDetector).Assembly.GetType("Microsoft.Win32.Registry")!.GetField("LocalMachine")!.GetValue(null)!;
+        var key = hklm.GetType().GetMethod("CreateSubKey")!.Invoke(hklm, [@"SOFTWARE\Blizzard Entertainment\World of Warcraft"])!;
+        key.GetType().GetMethod("SetValue")!.Invoke(key, ["InstallPath", found + Path.DirectorySeparatorChar]);
+        MainViewModel vm;
+        try { vm = StartProgram(null); }
+        finally { key.GetType().GetMethod("DeleteValue")!.Invoke(key, ["InstallPath", false]); }
+
+        Assert.Equal(found, Path.TrimEndingDirectorySeparator(ConfigStore.Load().WowRetailFolder ?? ""));
 
         vm.SetWowFolder(wow);
 
