@@ -5,8 +5,8 @@ using System.Text.RegularExpressions;
 
 namespace Artisync.Services;
 
-// Deploiement du companion addon Artisync dans Interface\AddOns\Artisync
-// (VISION Desktop section 10 MVP #4). L'app detecte si l'addon installe
+// Deploiement du companion addon Artisync dans Interface\AddOns\Artisync.
+// L'app detecte si l'addon installe
 // est plus ancien que son payload empaquete et le re-deploie silencieusement.
 //
 // Le payload est copie au build dans <bin>/AddonPayload/Artisync/ (cf .csproj).

@@ -2,7 +2,7 @@ using Microsoft.Win32;
 
 namespace Artisync.Services;
 
-// Auto-start Windows au login (VISION section 5.1) via la cle Run du
+// Auto-start Windows au login via la cle Run du
 // registre home user : pas besoin d'admin, pas d affecte par l UAC.
 // La cle pointe sur l exe Artisync.exe avec --minimized pour ne pas
 // pop la fenetre principale au boot.

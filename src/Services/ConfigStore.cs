@@ -7,22 +7,22 @@ namespace Artisync.Services;
 public sealed class AppConfig
 {
     public string? WowRetailFolder { get; set; }
-    // API artisanat. Valeurs canoniques centralisees dans ConfigStore
-    // (VISION section 5.5 + 12). Defauts = canoniques pour installs fraiches ;
+    // API artisanat. Valeurs canoniques centralisees dans ConfigStore.
+    // Defauts = canoniques pour installs fraiches ;
     // les valeurs PERSISTEES dans config.json differentes des canoniques
     // sont forcees vers canoniques au Load via ConfigStore.Load.
     public string Endpoint { get; set; } = ConfigStore.CanonicalEndpoint;
     public string PingEndpoint { get; set; } = ConfigStore.CanonicalPingEndpoint;
     public bool StartMinimized { get; set; }
-    // Auto-start Windows login (VISION section 5.1) : ecrit un valeur nommee
+    // Auto-start Windows login : ecrit un valeur nommee
     // Artisync dans HKCU\Software\Microsoft\Windows\CurrentVersion\Run quand
     // activee. Le persistent flag suit la cle, mais on stocke aussi ici pour
     // afficher l etat dans Settings sans relire le registre a chaque fois.
     public bool StartWithWindows { get; set; }
-    // VISION section 5.1 : la fermeture de la fenetre (X) minimise dans la
+    // La fermeture de la fenetre (X) minimise dans la
     // barre des taches plutot que de quitter.
     public bool MinimizeToTray { get; set; }
-    // VISION 5.2 : sync auto quand le scan WoW detecte des metiers modifies.
+    // Sync auto quand le scan WoW detecte des metiers modifies.
     // Debounce minimum entre 2 syncs auto consecutifs (anti-spam SV writes).
     public bool AutoSync { get; set; } = true;
     /// <summary>
@@ -90,7 +90,7 @@ public static class ConfigStore
     }
 
     // Wipe complet %APPDATA%\Artisync (config + backups + logs). Utilise par
-    // le bouton "Effacer donnees" Settings de l app (VISION section 5.1).
+    // le bouton "Effacer donnees" Settings de l app.
     // Aucun risque sur les SV WoW : seule l AppData locale est deletee.
     public static void DeleteAll()
     {
