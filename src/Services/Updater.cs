@@ -1,4 +1,3 @@
-using System.Windows;
 using Velopack;
 using Velopack.Sources;
 

@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Windows;
-using Artisync.Models;
-using Artisync.Services;
-using Microsoft.Win32;
-
 namespace Artisync.ViewModels;
 
 /// <summary>
