@@ -230,7 +230,7 @@ ArtisyncDB = rawget(env, 'ArtisyncDB')
                             int? maxQuality   = recipeMaxQualities.TryGetValue(recipeId, out var mq) ? mq : null;
 
                             // Merge avec recipeCache pour avoir nom/reagents.
-                            if (recipeCache.TryGetValue(recipeId, out var e))
+                            if (recipeCache.TryGetValue(recipeId, out var cached))
                             {
                                 // The per-profession max quality wins over the cached one, and
                                 // craft quality only comes from the profession. Reagents is the
@@ -238,15 +238,15 @@ ArtisyncDB = rawget(env, 'ArtisyncDB')
                                 // knows the recipe.
                                 profession.Recipes.Add(new RecipeDto
                                 {
-                                    RecipeId      = e.RecipeId,
-                                    Name          = e.Name,
+                                    RecipeId      = cached.RecipeId,
+                                    Name          = cached.Name,
                                     Known         = true,
-                                    CraftedItemId = e.CraftedItemId,
-                                    RecipeLink    = e.RecipeLink,
-                                    CategoryId    = e.CategoryId,
-                                    RequiredSkill = e.RequiredSkill,
-                                    Reagents      = e.Reagents,
-                                    MaxQuality    = maxQuality ?? e.MaxQuality,
+                                    CraftedItemId = cached.CraftedItemId,
+                                    RecipeLink    = cached.RecipeLink,
+                                    CategoryId    = cached.CategoryId,
+                                    RequiredSkill = cached.RequiredSkill,
+                                    Reagents      = cached.Reagents,
+                                    MaxQuality    = maxQuality ?? cached.MaxQuality,
                                     CraftQuality  = craftQuality,
                                 });
                             }

@@ -39,7 +39,7 @@ public static class WoWFolderDetector
                 // Missing keys, access errors and non-string values all just skip this candidate.
                 try { using var k = hive.OpenSubKey(sub); val = k?.GetValue("InstallPath") as string; }
                 catch { }
-                if (!string.IsNullOrWhiteSpace(val)) yield return val!;
+                if (!string.IsNullOrWhiteSpace(val)) yield return val;
             }
         }
 
@@ -69,11 +69,11 @@ public static class WoWFolderDetector
     /// </summary>
     public static IEnumerable<(string accountName, string path)> FindSavedVariablesFiles(string retailFolder)
     {
-        var accountDir = Path.Combine(retailFolder, "WTF", "Account");
-        if (!Directory.Exists(accountDir)) yield break;
+        var accountRoot = Path.Combine(retailFolder, "WTF", "Account");
+        if (!Directory.Exists(accountRoot)) yield break;
 
         // The account name is the folder name. Folders without Artisync.lua are skipped.
-        foreach (var dir in Directory.EnumerateDirectories(accountDir))
+        foreach (var dir in Directory.EnumerateDirectories(accountRoot))
         {
             var file = Path.Combine(dir, "SavedVariables", "Artisync.lua");
             if (File.Exists(file))
